@@ -251,10 +251,10 @@ static class Installer
         {
             // Registry values that are missing or are not strings arrive here as null.
             if (string.IsNullOrEmpty(c)) continue;
-            string t = c.TrimEnd('\\', '/');
+            string t = Path.GetFullPath(c).TrimEnd('\\', '/');
             // Checking the folder, its parent and its grandparent lets a path that points at Game
             // or Game\ME1 still find the root.
-            foreach (string hit in new[] { t, Path.GetDirectoryName(t), Path.GetDirectoryName(Path.GetDirectoryName(t) ?? "") })
+            foreach (string hit in new[] { t, Path.GetDirectoryName(t), Path.GetDirectoryName(Path.GetDirectoryName(t)) })
                 if (IsGame(hit)) return hit;
         }
 
@@ -269,7 +269,7 @@ static class Installer
             while (d.ShowDialog() == DialogResult.OK)
             {
                 string hit = new[] { d.SelectedPath, Path.GetDirectoryName(d.SelectedPath),
-                                     Path.GetDirectoryName(Path.GetDirectoryName(d.SelectedPath) ?? "") }.FirstOrDefault(IsGame);
+                                     Path.GetDirectoryName(Path.GetDirectoryName(d.SelectedPath)) }.FirstOrDefault(IsGame);
                 if (hit != null) return hit;
                 Say("That folder does not contain Game\\ME1\\Binaries\\Win64\\MassEffect1.exe. Please try again.",
                       Title, MessageBoxButtons.OK, MessageBoxIcon.None);
