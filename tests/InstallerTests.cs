@@ -110,15 +110,16 @@ public class InstallerTests : IDisposable
     {
         string lib = Path.Combine(dir, "library");
         string steam = Path.Combine(dir, "steam");
-        Directory.CreateDirectory(Path.Combine(lib, "steamapps", "common"));
-        Directory.Move(Path.Combine(dir, "game"), Path.Combine(lib, "steamapps", "common", "Mass Effect Legendary Edition"));
+        string root = Path.Combine(lib, "steamapps", "common", "Mass Effect Legendary Edition");
+        Directory.CreateDirectory(Path.GetDirectoryName(root));
+        Directory.Move(Path.Combine(dir, "game"), root);
         Directory.CreateDirectory(Path.Combine(steam, "steamapps"));
         File.WriteAllText(Path.Combine(steam, "steamapps", "libraryfolders.vdf"),
             "\"libraryfolders\"\n{\n\t\"1\"\n\t{\n\t\t\"path\"\t\t\"" + lib + "\"\n\t}\n}\n");
         using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam")) k.SetValue("SteamPath", steam);
         try { Assert.Equal(0, Run("/quiet")); }
         finally { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Valve\Steam", false); }
-        Assert.True(File.Exists(Path.Combine(lib, "steamapps", "common", "Mass Effect Legendary Edition", "Game", "ME1", "BioGame", "CookedPCConsole", "SonicME_Sonic.pcc")));
+        Assert.True(File.Exists(Path.Combine(root, "Game", "ME1", "BioGame", "CookedPCConsole", "SonicME_Sonic.pcc")));
     }
 
     [Fact]
