@@ -73,7 +73,7 @@ static class Installer
                 // If the process is already elevated, a relaunch would fail the same way.
                 if (IsAdmin()) return Fail("Windows does not allow changes in\n" + me1 + "\neven with administrator rights.");
                 // relaunch elevated
-                var a = args.Where(x => x.StartsWith("/") || x.StartsWith("-")).Select(x => x).ToList();
+                var a = args.Where(x => x.StartsWith("/") || x.StartsWith("-")).ToList();
                 // The found folder is passed on so the elevated copy skips the search. Only
                 // switches are kept from the original arguments.
                 a.Add("\"" + game + "\"");
