@@ -45,7 +45,7 @@ static class Installer
             File.Copy(args[1], args[2], true);
             // Size -1 adds nothing and only drops entries named "none", so the output is the input
             // parsed and rewritten.
-            Toc.Set(args[2], "none", -1);   // add+remove a fake entry = patch test
+            Toc.Set(args[2], "none", -1);
             return 0;
         }
 
